@@ -2,6 +2,7 @@ using System;
 using System.Collections.Generic;
 using System.Linq;
 using System.Text;
+using System.Text.RegularExpressions;
 using System.IO;
 using System.Diagnostics;
 using CaeCompressor.Properties;
@@ -206,9 +207,9 @@ namespace CaeCompressor
                     lossyInputSettings = LossyInputSettings.Default;
                 }
 
-                // The output directory and input file are wrapped in quotes, so paths with spaces
-                // stay single arguments. CustomInputArgs is appended unquoted at the end, exactly
-                // as given.
+                // The output directory and input file are quoted by Quote, so paths with spaces or
+                // a trailing backslash stay single arguments. CustomInputArgs is appended unquoted
+                // at the end, exactly as given.
                 cmd.AppendFormat("-q {0} -Q", lossyInputSettings.Quality);
 
                 if (lossyInputSettings.Keeps)
@@ -217,7 +218,7 @@ namespace CaeCompressor
                     cmd.Append(" -e");
                 }
                 // Output directory and input file.
-                cmd.AppendFormat(" -o \"{0}\" \"{1}\"", outputDir, inputFile);
+                cmd.AppendFormat(" -o {0} {1}", Quote(outputDir), Quote(inputFile));
 
                 if (lossyInputSettings.CustomInputArgs != null)
                 {
@@ -240,7 +241,7 @@ namespace CaeCompressor
                     cmd.Append(" -e");
                 }
 
-                cmd.AppendFormat(" -o \"{0}\" \"{1}\"", outputDir, inputFile);
+                cmd.AppendFormat(" -o {0} {1}", Quote(outputDir), Quote(inputFile));
 
                 if (losslessInputSettings.CustomInputArgs != null)
                 {
@@ -249,6 +250,13 @@ namespace CaeCompressor
             }
 
             return cmd.ToString();
+        }
+
+        // Quotes one argument as a Windows command line is split: backslashes before a quote or at
+        // the end are doubled, and a quote inside is escaped.
+        private static string Quote(string argument)
+        {
+            return "\"" + Regex.Replace(Regex.Replace(argument, @"(\\*)""", @"$1$1\"""), @"(\\+)$", "$1$1") + "\"";
         }
 
         protected void EnsureCaeProcessStopped()

@@ -62,6 +62,11 @@ namespace CaeCompressor.Tests
 
             Assert.True(Size(dir, "photo.jpg") < new FileInfo(Photo).Length);
             Assert.True(HasMarker(Path.Combine(dir, "photo.jpg")));
+
+            // A folder that ends in a backslash, as "C:\out\" does on Windows.
+            dir = NewDir() + "\\";
+            new Compressor().CompressImageLossy(Photo, dir);
+            Assert.True(File.Exists(Path.Combine(dir, "photo.jpg")));
         }
 
         [Fact]

@@ -5,6 +5,7 @@ using System;
 using System.Collections.Generic;
 using System.Diagnostics;
 using System.IO;
+using System.Text.RegularExpressions;
 
 namespace Caesiumclt
 {
@@ -63,8 +64,9 @@ namespace Caesiumclt
                 if (head[0] == 0xFF && head[1] == 0xD8)
                 {
                     // --force writes the output even when it is not smaller, --overwrite over an old one.
-                    exitCode = Run("jpegoptim", string.Format("--quiet --force --overwrite{0}{1} --dest=\"{2}\" \"{3}\"",
-                        keeps ? "" : " --strip-all", quality > 0 ? " --max=" + quality : "", outputDir, inputFile));
+                    // The folder is quoted as Compressor quotes it: it may end in a backslash.
+                    exitCode = Run("jpegoptim", string.Format("--quiet --force --overwrite{0}{1} --dest={2} \"{3}\"",
+                        keeps ? "" : " --strip-all", quality > 0 ? " --max=" + quality : "", Quote(outputDir), inputFile));
                 }
                 else if (head[0] == 0x89 && head[1] == 'P' && head[2] == 'N' && head[3] == 'G')
                 {
@@ -104,6 +106,11 @@ namespace Caesiumclt
                 process.WaitForExit();
                 return process.ExitCode;
             }
+        }
+
+        private static string Quote(string argument)
+        {
+            return "\"" + Regex.Replace(Regex.Replace(argument, @"(\\*)""", @"$1$1\"""), @"(\\+)$", "$1$1") + "\"";
         }
 
         private static int Fail(string message)
