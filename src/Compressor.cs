@@ -139,6 +139,10 @@ namespace CaeCompressor
                     throw new InvalidOperationException("caesium-clt process is already started");
                 }
                 CaeProcess = Process.Start(startInfo);
+                // Both pipes are drained, so the tool never blocks on a full one; its error text
+                // goes into the exception below.
+                CaeProcess.BeginOutputReadLine();
+                var errorText = CaeProcess.StandardError.ReadToEndAsync();
 
                 // wait for cae process to exit
                 WaitCaeProcessForExit();
@@ -146,7 +150,7 @@ namespace CaeCompressor
                 // if error occurred during work
                 if (CaeProcess.ExitCode != 0)
                 {
-                    throw new Exception("Some error occured in caesium-clt process");
+                    throw new Exception("Some error occured in caesium-clt process: " + errorText.Result);
                 }
 
                 // Clearing the field after a successful run lets the same instance compress the

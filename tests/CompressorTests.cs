@@ -155,8 +155,11 @@ namespace CaeCompressor.Tests
         [Fact]
         public void FailingToolThrowsAndTheInstanceGoesOn()
         {
-            var compressor = new Compressor();
-            Assert.Throws<Exception>(() => compressor.CompressImageLossy(Photo, NewDir(), new LossyInputSettings("--unknown", 80, true)));
+            var compressor = new Compressor { ExecutionTimeout = TimeSpan.FromSeconds(20) };
+            // More error text than a pipe holds, which must reach the exception.
+            var option = "--" + new string('x', 100000);
+            var ex = Assert.Throws<Exception>(() => compressor.CompressImageLossy(Photo, NewDir(), new LossyInputSettings(option, 80, true)));
+            Assert.Contains("unknown option " + option, ex.Message);
 
             var dir = NewDir();
             compressor.CompressImageLossy(Photo, dir);
