@@ -283,6 +283,7 @@ namespace CaeCompressor
             {
                 // If Kill fails, the field is left set and the exception propagates.
                 CaeProcess.Kill();
+                CaeProcess.Close();
                 CaeProcess = null;
             }
             catch (Exception ex)
