@@ -159,7 +159,7 @@ namespace CaeCompressor
                 CaeProcess = null;
             }
             // on any error, terminate caesium-clt process
-            catch (Exception ex)
+            catch (Exception)
             {
                 // This kills or releases the process so the instance is usable again. The bare
                 // throw below keeps the original stack trace.
@@ -279,17 +279,10 @@ namespace CaeCompressor
                 return;
             }
 
-            try
-            {
-                // If Kill fails, the field is left set and the exception propagates.
-                CaeProcess.Kill();
-                CaeProcess.Close();
-                CaeProcess = null;
-            }
-            catch (Exception ex)
-            {
-                throw;
-            }
+            // If Kill fails, the field is left set and the exception propagates.
+            CaeProcess.Kill();
+            CaeProcess.Close();
+            CaeProcess = null;
         }
 
         internal string GetCaeExePath()
